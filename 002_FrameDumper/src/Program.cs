@@ -1,0 +1,11 @@
+namespace FrameDumper
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            // Passes the command-line arguments straight through to the capture run.
+            Player.Run(args);
+        }
+    }
+}
