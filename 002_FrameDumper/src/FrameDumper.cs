@@ -264,6 +264,7 @@ namespace FrameDumper
 
                 Settings settings = new Settings();
 
+                settings.LoadArgs();
                 settings.LoadConfig(sceneName);
 
 
@@ -284,6 +285,7 @@ namespace FrameDumper
 
                 // The total wait is loadGameWait; with the defaults that is 10000 plus 80000
                 // milliseconds. A loadGameWait below launchWait makes the second Sleep throw.
+                settings.WriteArgs();
                 gameManager.LaunchGame();
                 Thread.Sleep(launchWait);
 
@@ -316,7 +318,7 @@ namespace FrameDumper
                 // holds the first frame while the startup widgets are applied.
                 SetRagWidget(openCutsceneWidget);
                 SetRagWidget(playCutsceneWidget);
-                Thread.Sleep(2000);
+                Thread.Sleep(loadSceneWait);
 
                 //start playback
                 ragClient.PressVCRButton("Cut Scene Debug/Current Scene/Play Back/Playback", VCRButton.Pause);
@@ -380,6 +382,7 @@ namespace FrameDumper
                 }
 
                 remoteConnection.Dispose();
+                settings.RestoreArgs();
                 Console.ReadLine();
             }
         }

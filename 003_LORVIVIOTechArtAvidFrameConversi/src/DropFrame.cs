@@ -18,9 +18,10 @@ namespace LORVIVIO.TechArt.AvidFrameConversion
         public static int convertDropFrameIntToNonDrop(int frameInt)
         {
             int thouExtra = 0;
-            if (frameInt >= 499 && frameInt < 1499) { thouExtra = 1; }
-            // Inverse of the drop mapping, e.g. 599 maps back to 600.
-            if (frameInt >= 1499) { thouExtra = 1 + (frameInt - 500) / 1000; }
+            if (frameInt >= 499 && frameInt < 1498) { thouExtra = 1; }
+            // Inverse of the drop mapping, e.g. 599 maps back to 600 and 1498 to 1500: a drop frame
+            // count has 999 frames a thousand.
+            if (frameInt >= 1498) { thouExtra = 1 + (frameInt - 499) / 999; }
 
             return frameInt + thouExtra;
         }

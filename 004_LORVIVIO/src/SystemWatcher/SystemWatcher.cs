@@ -36,9 +36,8 @@ internal class SystemWatcher
     public static void Run(string path = null)
     {
         LORVIVIO.TechArt.FileSystemWatcher.TriggerManager manager = new LORVIVIO.TechArt.FileSystemWatcher.TriggerManager();
-        // The path argument from Main is not passed on here, so the config always comes from
-        // TriggerManager's current default path.
-        manager.LoadConfig();
+        // A null path from Main keeps TriggerManager's default path.
+        manager.LoadConfig(path);
 
         foreach (LORVIVIO.TechArt.FileSystemWatcher.Trigger t in manager.TriggerList)
         {
