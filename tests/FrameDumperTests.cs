@@ -15,9 +15,10 @@ namespace Tests
         static readonly string argsFile = Path.Combine(buildBranch, "args.txt");
         static readonly string backupArgsFile = Path.Combine(buildBranch, "backupargs.txt");
 
-        const string macros = "<MacroWidgets>" +
-            "<Macro Name=\"SYSTEM:BANKS\"><Widget Path=\"Renderer/Frame Capture/Capture Frames\">true</Widget></Macro>" +
-            "<Macro Name=\"SYSTEM:RELOAD\"><Widget Path=\"Renderer/Shaders/Reload Shaders\" /></Macro>" +
+        // With XML comments, and a macro widget with a Start of its own, as a config may have.
+        const string macros = "<MacroWidgets><!-- macros -->" +
+            "<Macro Name=\"SYSTEM:BANKS\"><!-- banks --><Widget Path=\"Renderer/Frame Capture/Capture Frames\">true</Widget></Macro>" +
+            "<Macro Name=\"SYSTEM:RELOAD\"><Widget Path=\"Renderer/Shaders/Reload Shaders\" Start=\"3\" /></Macro>" +
             "</MacroWidgets>";
 
         /// <summary>
@@ -96,7 +97,13 @@ namespace Tests
             string scene = "<Scene Name=\"cs_*\"><Widget Path=\"Nope/Missing\">1</Widget>" +
                 "<Widget Path=\"Renderer/Frame Capture/Frame Step\">1.5</Widget>" +
                 "<Widget Path=\"Cut Scene Debug/Current Scene/Camera/Offset\">0,0,1</Widget></Scene>";
+            // Without a user's args file, the generated one goes when the capture ends.
+            string userArgs = File.ReadAllText(argsFile);
+            File.Delete(argsFile);
             string output = StartCapture(RunningProgram.NewFolder(), "cs_errors", scene).Finish();
+            Assert.False(File.Exists(argsFile));
+            File.WriteAllText(argsFile, userArgs);
+            Assert.DoesNotContain("Exception", output);
 
             InOrder(output,
                 "Game Rag client connected",

@@ -80,13 +80,18 @@ namespace Tests
             }
         }
 
-        public void WaitFor(string text)
+        public void WaitFor(string text, int times = 1)
         {
-            for (int i = 0; i < 600 && !Output.Contains(text); ++i)
+            for (int i = 0; i < 600 && Count(text) < times; ++i)
             {
                 Thread.Sleep(100);
             }
-            Assert.Contains(text, Output);
+            Assert.True(Count(text) >= times, "Not printed " + times + " times: " + text + "\n" + Output);
+        }
+
+        int Count(string text)
+        {
+            return Output.Split(new[] { text }, StringSplitOptions.None).Length - 1;
         }
 
         public void Type(string line)

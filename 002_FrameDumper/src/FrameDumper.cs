@@ -284,13 +284,13 @@ namespace FrameDumper
 
 
                 // The total wait is loadGameWait; with the defaults that is 10000 plus 80000
-                // milliseconds. A loadGameWait below launchWait makes the second Sleep throw.
+                // milliseconds. A loadGameWait below launchWait skips the second wait.
                 settings.WriteArgs();
                 gameManager.LaunchGame();
                 Thread.Sleep(launchWait);
 
                 //wait for game to load further files
-                Thread.Sleep(loadGameWait - launchWait);
+                Thread.Sleep(Math.Max(0, loadGameWait - launchWait));
 
                 //network setup
                 remoteConnection = new LORVIVIO.TechArt.Remote.Remote();

@@ -66,7 +66,10 @@ namespace FrameDumper
         public void RestoreArgs()
         {
             File.Delete(localArgsFile);
-            File.Move(backupArgsFile, localArgsFile);
+            if (File.Exists(backupArgsFile))
+            {
+                File.Move(backupArgsFile, localArgsFile);
+            }
         }
 
         /// <summary>
@@ -158,7 +161,7 @@ namespace FrameDumper
 
             foreach (XmlNode macro in macroRoot.ChildNodes)
             {
-                if (macro.Attributes["Name"] == null) { continue; }
+                if (macro.Attributes?["Name"] == null) { continue; }
 
                 //get one macro, make a list of widgets
                 string macroName = macro.Attributes["Name"].Value;
@@ -167,7 +170,7 @@ namespace FrameDumper
                 //parse selected macro widgets
                 foreach (XmlNode subNode in macro.ChildNodes)
                 {
-                    if (subNode.Attributes["Path"] == null) { continue; }
+                    if (subNode.Attributes?["Path"] == null) { continue; }
                     WidgetCmd widget = CreateWidgetFromNode(subNode);
 
                     widgetCmdList.Add(widget);
@@ -185,7 +188,7 @@ namespace FrameDumper
 
             foreach (XmlNode scene in sceneRoot.ChildNodes)
             {
-                if (scene.Attributes["Name"] == null) { continue; }
+                if (scene.Attributes?["Name"] == null) { continue; }
 
                 //get one scene (or wildcard)
                 string soName = scene.Attributes["Name"].Value;
@@ -210,11 +213,16 @@ namespace FrameDumper
                         }
                         foreach (WidgetCmd widget in macroDict[summon.InnerText])
                         {
-                            // These are shared instances rather than copies, so this overwrites
-                            // Start on the macro's own entries. A later reference to the same
-                            // macro, or SetMacroWidget, sees the last value.
-                            widget.WidgetStart = macroStart;
-                            sceneWidgets.Add(widget);
+                            // Each reference adds copies, so its Start leaves the macro's own
+                            // entries and other references alone; without Start, a widget keeps
+                            // its own.
+                            sceneWidgets.Add(new WidgetCmd
+                            {
+                                WidgetName = widget.WidgetName,
+                                WidgetValue = widget.WidgetValue,
+                                WidgetStart = summon.Attributes["Start"] != null ? macroStart : widget.WidgetStart,
+                                WidgetDelay = widget.WidgetDelay
+                            });
                         }
                     }
                     else if (summon.Name == "Widget" && summon.Attributes["Path"] != null)

@@ -109,6 +109,9 @@ internal class SystemWatcher
     // Define the event handlers.
     private static void RunEvent(LORVIVIO.TechArt.FileSystemWatcher.Trigger.Event t, string fileName)
     {
+        // A trigger without a PreEvent has no command to run.
+        if (t == null) { return; }
+
         // This flag is shared by every watcher and is read and written with no lock. A file that
         // arrives while it is set is only reported as queued; it is never run later.
         running = true;
@@ -138,6 +141,7 @@ internal class SystemWatcher
             cutProc.Start();
             // Blocks this watcher's event thread until the external command ends.
             cutProc.WaitForExit();
+            cutProc.Dispose();
             running = false;
         }
     }
@@ -151,9 +155,9 @@ internal class SystemWatcher
         // Specify what is done when a file is changed, created, or deleted.
         Console.WriteLine("File: " + e.FullPath + " " + e.ChangeType);
 
-        // A repeat event for the same path within _interval is dropped. The first repeat after
-        // _interval only clears lastFilename, so the event after that runs the command again.
-        if (lastFilename != e.FullPath)
+        // A repeat event for the same path within _interval is dropped; a change after _interval
+        // runs the command again.
+        if (lastFilename != e.FullPath || (DateTime.Now - lastEventTime).Ticks > _interval)
         {
             if (e.ChangeType == WatcherChangeTypes.Changed)
             {
