@@ -70,7 +70,7 @@ namespace AvidFrameConversionConsole
                         {
                             // Errors are accumulated instead of returned early, so a bad output
                             // folder and a bad start frame are both reported in one run.
-                            errorMessage += "Error: outputFolder below doesn't exist, and couldn't be created.\n" + outputFolder + "\n"; ;
+                            errorMessage += "Error: outputFolder below doesn't exist, and couldn't be created.\n" + outputFolder + "\n";
                         }
                     }
 
@@ -85,7 +85,7 @@ namespace AvidFrameConversionConsole
                         }
                         catch
                         {
-                            errorMessage += "Error: Invalid startFrame below.\n" + startFrameString + "\n"; ;
+                            errorMessage += "Error: Invalid startFrame below.\n" + startFrameString + "\n";
                         }
                     }
 
@@ -100,7 +100,7 @@ namespace AvidFrameConversionConsole
                         //Process, could be the biggest time sink.
                         Console.WriteLine("Converting images to dropframe, should only take a few seconds...");
                         framesProcssed = LORVIVIO.TechArt.AvidFrameConversion.DropFrame.processFramesInFolder(imageFolder, outputFolder, startFrame);
-                        Console.WriteLine(String.Format("Finished. Processed {0} frames.", framesProcssed.ToString()));
+                        Console.WriteLine(String.Format("Finished. Processed {0} frames.", framesProcssed));
                     }
                 }
             }

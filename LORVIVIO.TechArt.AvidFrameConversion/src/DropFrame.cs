@@ -35,7 +35,7 @@ namespace LORVIVIO.TechArt.AvidFrameConversion
 
         public static int processFramesInFolder(string imageDirPath, string outputFolder = "", int startFrame = 0)
         {
-            int sceneNum;
+            int frameNum;
             int output = 0;
             var imgDir = new System.IO.DirectoryInfo(imageDirPath);
             string dirName = imgDir.Name.ToUpper();
@@ -50,16 +50,16 @@ namespace LORVIVIO.TechArt.AvidFrameConversion
                 {
                     // Frame number is the text after the last '-' up to the first '.', e.g.
                     // "shot-0123.png" gives "0123".
-                    string sceneName = file.Name.ToString().Split('-').Last().Split('.')[0];
-                    if (int.TryParse(sceneName, out sceneNum))
+                    string frameString = file.Name.Split('-').Last().Split('.')[0];
+                    if (int.TryParse(frameString, out frameNum))
                     {
                         // Counts every parsed frame, including skipped 499 frames.
                         output += 1;
-                        sceneNum += startFrame;
+                        frameNum += startFrame;
 
                         // Checks the last three digits of the padded number, so 1499 ("01499") is
                         // skipped and deleted only when renaming in place.
-                        if (convertIntToFiveDigitString(sceneNum).Substring(2) == "499")
+                        if (convertIntToFiveDigitString(frameNum).Substring(2) == "499")
                         {
                             if (outputFolder == "") { file.Delete(); }
                              
@@ -67,12 +67,12 @@ namespace LORVIVIO.TechArt.AvidFrameConversion
                         else
                         {
 
-                            newDropName = convertIntToFiveDigitString(convertFrameIntToDropFrame(sceneNum));
-                            newDropName = dirName + "-" + newDropName + file.Extension.ToString();
+                            newDropName = convertIntToFiveDigitString(convertFrameIntToDropFrame(frameNum));
+                            newDropName = dirName + "-" + newDropName + file.Extension;
 
                             if (outputFolder == "") // Rename files
                             {
-                                newName = file.Directory.FullName.ToString() + "\\" + newDropName;
+                                newName = file.Directory.FullName + "\\" + newDropName;
                                 // MoveTo throws if a file with the new name already exists.
                                 file.MoveTo(newName);
                             }
