@@ -100,31 +100,28 @@ namespace FrameDumper
         /// </summary>
         public IntPtr GetGameHandle()
         {
-            var handle = new IntPtr();
-
             sysProcList = Process.GetProcesses();
             foreach (Process proc in sysProcList)
             {
 
                 if (proc.ProcessName.StartsWith("game_win64_bankrelease"))
                 {
-                    handle = proc.MainWindowHandle;
-                    return handle;
+                    return proc.MainWindowHandle;
                 }
             }
             Console.WriteLine("Error: Game Process Not Found");
-            return handle;
+            return IntPtr.Zero;
         }
 
         public void MoveGameWindow()
         {
-            IntPtr proc = GetGameHandle();
-            if (proc != IntPtr.Zero)
+            IntPtr handle = GetGameHandle();
+            if (handle != IntPtr.Zero)
             {
                 // Insert-after of -1 makes the window topmost; flag 0x0001 keeps the current size,
                 // so only the position moves to the top-left corner.
-                SetWindowPos(proc, -1, 0, 0, 0, 0, 0x0001);
-                SetForegroundWindow(proc);
+                SetWindowPos(handle, -1, 0, 0, 0, 0, 0x0001);
+                SetForegroundWindow(handle);
             }
         }
         /// <summary>
@@ -161,9 +158,7 @@ namespace FrameDumper
             uint panelXpos = Convert.ToUInt32(xPos * 65535 / screenWidth);
             uint panelYpos = Convert.ToUInt32(yPos * 65535 / screenHeight);
 
-            Tuple<uint, uint> mouseCoords = Tuple.Create(panelXpos, panelYpos);
-
-            return mouseCoords;
+            return Tuple.Create(panelXpos, panelYpos);
         }
 
         /// <summary>
@@ -533,7 +528,7 @@ namespace FrameDumper
             {
                 bool vectorSuccess = false;
 
-                var stringValues = new float[3];
+                var vectorValues = new float[3];
                 var vectorStrings = widget.WidgetValue.Split(',');
 
                 if (vectorStrings.Length == 3)
@@ -542,7 +537,7 @@ namespace FrameDumper
                     {
                         if (float.TryParse(vectorStrings[i], out floatValue))
                         {
-                            stringValues[i] = floatValue;
+                            vectorValues[i] = floatValue;
                             // Only stays true when all three parts parse, because any failure
                             // resets it and breaks out of the loop.
                             vectorSuccess = true;
@@ -560,7 +555,7 @@ namespace FrameDumper
                 //write vector widget if all 3 strings successfully became floats
                 if (vectorSuccess)
                 {
-                    var vectorValue = new LORVIVIO.Base.Math.Vector3f(stringValues);
+                    var vectorValue = new LORVIVIO.Base.Math.Vector3f(vectorValues);
 
                     try
                     {

@@ -89,8 +89,7 @@ namespace FrameDumper
             }
             if (float.TryParse(delay, out float widgetDelayFloat))
             {
-                int widgetDelay = (int)Math.Round(widgetDelayFloat * 1000);
-                widget.WidgetDelay = widgetDelay;
+                widget.WidgetDelay = (int)Math.Round(widgetDelayFloat * 1000);
             }
             return widget;
         }
@@ -110,10 +109,8 @@ namespace FrameDumper
                 widgetDelay = widgetNode.Attributes["Delay"].Value;
             }
 
-            WidgetCmd widget = CreateWidgetFromStrings(
+            return CreateWidgetFromStrings(
                 widgetName, widgetValue, widgetStart, widgetDelay);
-
-            return widget;
         }
 
         /// <summary>
@@ -176,7 +173,7 @@ namespace FrameDumper
                     widgetCmdList.Add(widget);
                 }
 
-                if ((widgetCmdList.Count > 0))
+                if (widgetCmdList.Count > 0)
                 {
                     // Add throws on a duplicate macro name.
                     macroDict.Add(macroName, widgetCmdList);
@@ -191,9 +188,9 @@ namespace FrameDumper
                 if (scene.Attributes?["Name"] == null) { continue; }
 
                 //get one scene (or wildcard)
-                string soName = scene.Attributes["Name"].Value;
+                string searchText = scene.Attributes["Name"].Value;
 
-                bool sceneMatch = CheckNameForMatch(sceneName, soName);
+                bool sceneMatch = CheckNameForMatch(sceneName, searchText);
 
                 if (!sceneMatch)
                 {
@@ -201,17 +198,17 @@ namespace FrameDumper
                 }
 
                 //parse items in selected scene widgets
-                foreach (XmlNode summon in scene.ChildNodes)
+                foreach (XmlNode item in scene.ChildNodes)
                 {
-                    if (summon.Name == "Macro" && macroDict.ContainsKey(summon.InnerText))
+                    if (item.Name == "Macro" && macroDict.ContainsKey(item.InnerText))
                     {
                         int macroStart = 0;
-                        if (summon.Attributes["Start"] != null)
+                        if (item.Attributes["Start"] != null)
                         {
-                            string startAttribute = summon.Attributes["Start"].Value;
+                            string startAttribute = item.Attributes["Start"].Value;
                             int.TryParse(startAttribute, out macroStart);
                         }
-                        foreach (WidgetCmd widget in macroDict[summon.InnerText])
+                        foreach (WidgetCmd widget in macroDict[item.InnerText])
                         {
                             // Each reference adds copies, so its Start leaves the macro's own
                             // entries and other references alone; without Start, a widget keeps
@@ -220,28 +217,28 @@ namespace FrameDumper
                             {
                                 WidgetName = widget.WidgetName,
                                 WidgetValue = widget.WidgetValue,
-                                WidgetStart = summon.Attributes["Start"] != null ? macroStart : widget.WidgetStart,
+                                WidgetStart = item.Attributes["Start"] != null ? macroStart : widget.WidgetStart,
                                 WidgetDelay = widget.WidgetDelay
                             });
                         }
                     }
-                    else if (summon.Name == "Widget" && summon.Attributes["Path"] != null)
+                    else if (item.Name == "Widget" && item.Attributes["Path"] != null)
                     {
-                        WidgetCmd widget = CreateWidgetFromNode(summon);
+                        WidgetCmd widget = CreateWidgetFromNode(item);
 
                         sceneWidgets.Add(widget);
                     }
-                    else if (summon.Name == "ArgExtra" && !String.IsNullOrEmpty(summon.InnerText))
+                    else if (item.Name == "ArgExtra" && !String.IsNullOrEmpty(item.InnerText))
                     {
                         // Stored lowercase with leading dashes removed, the same form LoadArgs
                         // uses, so ArgSkip can match it.
-                        string extraArg = summon.InnerText.ToLower().TrimStart('-');
+                        string extraArg = item.InnerText.ToLower().TrimStart('-');
                         argList.Add(extraArg);
                         Player.PrintColor(String.Format("Arg Extra: -{0}", extraArg), ConsoleColor.Yellow);
                     }
-                    else if (summon.Name == "ArgSkip" && !String.IsNullOrEmpty(summon.InnerText))
+                    else if (item.Name == "ArgSkip" && !String.IsNullOrEmpty(item.InnerText))
                     {
-                        string skipArg = summon.InnerText.ToLower().TrimStart('-');
+                        string skipArg = item.InnerText.ToLower().TrimStart('-');
                         if (argList.Contains(skipArg))
                         {
                             // Removes only the first matching occurrence.
