@@ -75,7 +75,7 @@ internal class SystemWatcher
         if (trigger.preEvent != null)
             Console.WriteLine(String.Format("[TRIGGER:]\tPre Event command: {0}, args: {1}", trigger.preEvent.Command, trigger.preEvent.Args));
         if (trigger.postEvent != null)
-            Console.WriteLine(String.Format("[TRIGGER:]\tPost Event command: {0}, args: {1}", trigger.postEvent.Command.ToString(), trigger.postEvent.Args.ToString()));
+            Console.WriteLine(String.Format("[TRIGGER:]\tPost Event command: {0}, args: {1}", trigger.postEvent.Command, trigger.postEvent.Args));
         Console.ResetColor();
 
         watcher.NotifyFilter = NotifyFilters.LastAccess | NotifyFilters.LastWrite
@@ -107,15 +107,15 @@ internal class SystemWatcher
     }
 
     // Define the event handlers.
-    private static void RunEvent(LORVIVIO.TechArt.FileSystemWatcher.Trigger.Event t, string fileName)
+    private static void RunEvent(LORVIVIO.TechArt.FileSystemWatcher.Trigger.Event triggerEvent, string fileName)
     {
         // A trigger without a PreEvent has no command to run.
-        if (t == null) { return; }
+        if (triggerEvent == null) { return; }
 
         // This flag is shared by every watcher and is read and written with no lock. A file that
         // arrives while it is set is only reported as queued; it is never run later.
         running = true;
-        string cmd = t.Command;
+        string cmd = triggerEvent.Command;
 
         // File.Exists needs a full or working-directory-relative path; a bare command name found
         // only on PATH fails here.
@@ -128,7 +128,7 @@ internal class SystemWatcher
         else
         {
             Console.ForegroundColor = ConsoleColor.Blue;
-            Console.WriteLine(string.Format("{0:HH:mm:ss tt} {1} {2} {3}", DateTime.Now, t.Command, t.Args, fileName));
+            Console.WriteLine(string.Format("{0:HH:mm:ss tt} {1} {2} {3}", DateTime.Now, triggerEvent.Command, triggerEvent.Args, fileName));
             Console.ResetColor();
 
             Process cutProc = new Process();
@@ -136,7 +136,7 @@ internal class SystemWatcher
             cutProcInfo.FileName = cmd;
             // The file path is wrapped in quotes so spaces in it survive; Args is inserted as
             // given.
-            cutProcInfo.Arguments = String.Format("{0} \"{1}\"", t.Args, fileName);
+            cutProcInfo.Arguments = String.Format("{0} \"{1}\"", triggerEvent.Args, fileName);
             cutProc.StartInfo = cutProcInfo;
             cutProc.Start();
             // Blocks this watcher's event thread until the external command ends.

@@ -44,46 +44,46 @@ namespace LORVIVIO.TechArt.FileSystemWatcher
             // null and the next line throws.
             XmlNode root = doc.SelectSingleNode("FrameDumpWatcherSettings");
 
-            XmlNodeList Triggers = root.SelectNodes("Trigger");
-            foreach (XmlNode t in Triggers)
+            XmlNodeList triggerNodes = root.SelectNodes("Trigger");
+            foreach (XmlNode triggerNode in triggerNodes)
             {
-                // Every Trigger element needs a value attribute, otherwise trigger is null and
-                // reading Value throws.
-                XmlAttribute trigger = t.Attributes["value"];
-                Trigger _t = new Trigger();
-                _t.T_trigger = trigger.Value;
+                // Every Trigger element needs a value attribute, otherwise triggerValue is null
+                // and reading Value throws.
+                XmlAttribute triggerValue = triggerNode.Attributes["value"];
+                Trigger trigger = new Trigger();
+                trigger.T_trigger = triggerValue.Value;
 
-                foreach (XmlNode node in t.ChildNodes)
+                foreach (XmlNode node in triggerNode.ChildNodes)
                 {
                     switch (node.Name)
                     {
                         case "Folder":
-                            _t.T_Folder = node.Attributes["value"].Value;
+                            trigger.T_Folder = node.Attributes["value"].Value;
                             break;
                         case "FileType":
-                            _t.T_fileType = node.Attributes["value"].Value;
+                            trigger.T_fileType = node.Attributes["value"].Value;
                             break;
                         case "Subfolders":
                             // Only "true" in any letter case enables subfolders; any other text,
                             // including "1" or "yes", gives false.
                             if (node.Attributes["value"].Value.ToLower() == "true")
-                                _t.T_subFolders = true;
+                                trigger.T_subFolders = true;
                             else
-                                _t.T_subFolders = false;
+                                trigger.T_subFolders = false;
                             break;
                         // Both cmd and arg attributes are required here. Elements not named in
                         // these cases, such as a post event, are ignored.
                         case "PreEvent":
-                            _t.preEvent = new Trigger.Event();
-                            _t.preEvent.Command = node.Attributes["cmd"].Value;
-                            _t.preEvent.Args = node.Attributes["arg"].Value;
+                            trigger.preEvent = new Trigger.Event();
+                            trigger.preEvent.Command = node.Attributes["cmd"].Value;
+                            trigger.preEvent.Args = node.Attributes["arg"].Value;
                             break;
                         default: break;
                     }
                 }
                 // A trigger is added even if it has no Folder, FileType or PreEvent. Run skips it
                 // when the folder is null.
-                TriggerList.Add(_t);
+                TriggerList.Add(trigger);
             }
         }
     }
