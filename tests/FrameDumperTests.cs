@@ -101,8 +101,9 @@ namespace Tests
             string userArgs = File.ReadAllText(argsFile);
             File.Delete(argsFile);
             string output = StartCapture(RunningProgram.NewFolder(), "cs_errors", scene).Finish();
-            Assert.False(File.Exists(argsFile));
+            bool argsLeft = File.Exists(argsFile);
             File.WriteAllText(argsFile, userArgs);
+            Assert.False(argsLeft);
             Assert.DoesNotContain("Exception", output);
 
             InOrder(output,
